@@ -135,6 +135,8 @@ namespace ZalnoRel
                     case 25: qualidade = a == 1; break;
                 }
             }
+            if (tipo == 11) Console.WriteLine("[" + cliente.Id + "] clique " + clique);
+            else if (tipo == 14 || tipo == 15) Console.WriteLine("[" + cliente.Id + "] tecla " + a + (tipo == 14 ? " apertada" : " solta"));
             if (tipo == 18) Enviar(30, new Escritor().Int(Tela().Width).Int(Tela().Height).Pronto());
             else if (tipo == 22) Aviso(0, "Ctrl + Alt + Del enviado no cliente.");
             else if (tipo == 23) Aviso(0, "Gerenciador de Tarefas aberto no cliente.");
