@@ -30,7 +30,6 @@ namespace ZalnoRel
             TcpClient tcp = new TcpClient();
             try
             {
-                if (endereco == "") throw new Exception("Endereço da central não configurado.");
                 IAsyncResult r = tcp.BeginConnect(endereco, Config.Porta, null, null);
                 if (!r.AsyncWaitHandle.WaitOne(tempoMs)) throw new TimeoutException();
                 tcp.EndConnect(r);

@@ -25,7 +25,7 @@ namespace ZalnoRel
         public static string Str(Dictionary<string, object> d, string chave)
         {
             object o;
-            if (d == null || !d.TryGetValue(chave, out o) || o == null) return "";
+            if (!d.TryGetValue(chave, out o) || o == null) return "";
             if (o is bool) return (bool)o ? "true" : "false";
             if (o is IFormattable) return ((IFormattable)o).ToString(null, CultureInfo.InvariantCulture);
             return o.ToString();
@@ -34,7 +34,7 @@ namespace ZalnoRel
         public static bool Bool(Dictionary<string, object> d, string chave)
         {
             object o;
-            return d != null && d.TryGetValue(chave, out o) && o is bool && (bool)o;
+            return d.TryGetValue(chave, out o) && o is bool && (bool)o;
         }
 
         public static Dictionary<string, object> Ler(string texto)
