@@ -322,16 +322,19 @@ namespace ZalnoRel
             catch (Exception e) { Console.WriteLine("[" + cliente.Id + "] " + e.Message); }
         }
 
-        // Manda um quadro novo sempre que o estado muda, no máximo a cada 150 ms.
+        // Manda um quadro novo sempre que o estado muda, no máximo a cada 150 ms, e ao menos um por
+        // segundo mesmo sem mudança, como o programa real, que nunca fica calado.
         void Quadros()
         {
             try
             {
+                DateTime ultimo = DateTime.MinValue;
                 while (!fim)
                 {
-                    if (sujo)
+                    if (sujo || DateTime.Now - ultimo >= TimeSpan.FromSeconds(1))
                     {
                         sujo = false;
+                        ultimo = DateTime.Now;
                         byte[] png = Desenhar();
                         Rectangle t = Tela();
                         Enviar(31, new Escritor().Int(0).Int(0).Int(t.Width).Int(t.Height).Bytes(png, 0, png.Length).Pronto());
