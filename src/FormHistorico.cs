@@ -32,6 +32,10 @@ namespace ZalnoRel
         /// Count even before any load finishes.
         /// </summary>
         private List<Dictionary<string, object>> itens = new List<Dictionary<string, object>>();
+        /// <summary>
+        /// Counts the searches; only the newest one's result is shown.
+        /// </summary>
+        private int busca;
 
         public FormHistorico(string idInicial, Dictionary<string, string> nomesClientes)
         {
@@ -157,6 +161,7 @@ namespace ZalnoRel
             // asks for all clients.
             foreach (char ch in txtId.Text) if (char.IsDigit(ch)) filtro += ch;
             lblInfo.Text = "Buscando na central...";
+            int esta = ++busca;
             new Thread(delegate()
             {
                 List<Dictionary<string, object>> r = null;
@@ -172,6 +177,7 @@ namespace ZalnoRel
                     // result.
                     BeginInvoke((MethodInvoker)delegate
                     {
+                        if (esta != busca) return;
                         // On failure the previous list and itens stay as they were; only the
                         // status text changes.
                         if (erro != null) { lblInfo.Text = "Erro: " + erro; return; }

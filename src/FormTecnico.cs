@@ -5,7 +5,7 @@
  * list. A WinForms timer starts when the form is shown and polls online status every 15 seconds on
  * a background thread. Results are marshalled back with BeginInvoke. Connecting resolves the ID to
  * a saved client when possible and asks for a password only when none is stored. It then hands the
- * derived key to a remote window.
+ * derived key to a remote window. A client file that could not be read is never rewritten.
  */
 using System;
 using System.Collections.Generic;
@@ -30,6 +30,10 @@ namespace ZalnoRel
         /// One line per client: name|id|protected password, UTF-8.
         /// </summary>
         private readonly string arq = Path.Combine(ProgramaTecnico.Pasta, "clientes.cfg");
+        /// <summary>
+        /// Why the file could not be read; while set, Salvar leaves the file as it is.
+        /// </summary>
+        private string erroLeitura;
         private readonly System.Windows.Forms.Timer timer;
         /// <summary>
         /// Set while an online query is in flight so timer ticks and edits never start a second
@@ -288,8 +292,6 @@ namespace ZalnoRel
                 foreach (string linha in File.ReadAllLines(arq, Encoding.UTF8))
                 {
                     string[] p = linha.Split('|');
-                    // Any read error is swallowed, leaving the list with whatever lines were
-                    // parsed before it.
                     if (p.Length < 2 || p[1].Trim() == "") continue;
                     ClienteSalvo c = new ClienteSalvo();
                     c.Nome = p[0];
@@ -298,12 +300,18 @@ namespace ZalnoRel
                     clientes.Add(c);
                 }
             }
-            catch
-            { }
+            catch (Exception e)
+            { erroLeitura = e.Message; }
         }
 
         private void Salvar()
         {
+            // A file that could not be read is left as it is, so its clients are not lost.
+            if (erroLeitura != null)
+            {
+                MessageBox.Show(this, "Não foi possível ler a lista de clientes, e ela não será gravada:\n" + erroLeitura);
+                return;
+            }
             List<string> linhas = new List<string>();
             foreach (ClienteSalvo c in clientes)
             {
@@ -313,12 +321,14 @@ namespace ZalnoRel
             }
             try
             {
-                // Rewrites the whole file each time; a failed write is ignored and the in-memory
-                // list stays as edited.
+                // Rewrites the whole file each time; on a failed write the in-memory list stays as
+                // edited.
                 File.WriteAllLines(arq, linhas.ToArray(), Encoding.UTF8);
             }
-            catch
-            { }
+            catch (Exception e)
+            {
+                MessageBox.Show(this, "Não foi possível gravar a lista de clientes:\n" + e.Message);
+            }
         }
 
         private void AtualizarLista()

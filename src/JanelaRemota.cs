@@ -757,13 +757,13 @@ namespace ZalnoRel
             t.CaminhoRemoto = caminhoRemoto;
             t.Tamanho = tamanho;
             // Picks a name that clashes neither with an existing file nor with another partial
-            // download.
-            t.CaminhoLocal = NomeLivre(Path.Combine(pastaLocal, nome));
+            // download. Only the name's last part is used, so it stays inside pastaLocal.
+            t.CaminhoLocal = NomeLivre(Path.Combine(pastaLocal, Path.GetFileName(nome)));
             t.Situacao = "Aguardando...";
             // Data goes to the ".parcial" file, which is renamed only when the client signals the
             // end (message 39).
             try { t.F = new FileStream(t.CaminhoLocal + ".parcial", FileMode.Create, FileAccess.Write, FileShare.None); }
-            catch (Exception e) { if (grupo != null) Aviso("Não foi possível copiar: " + e.Message, true); else MessageBox.Show(this, "Não foi possível criar o arquivo no seu computador:\n" + e.Message); return; }
+            catch (Exception e) { if (grupo != null) { Aviso("Não foi possível copiar: " + e.Message, true); GrupoAvancou(t); } else MessageBox.Show(this, "Não foi possível criar o arquivo no seu computador:\n" + e.Message); return; }
             lock (transferencias) { t.Id = ++proximoId; transferencias[t.Id] = t; }
             Mostrar(t);
             // Subtype 2 asks for the file by Id and remote path. If it cannot be sent, the
@@ -876,8 +876,9 @@ namespace ZalnoRel
                     // Message 39 ends the download. If a file with the final name appeared
                     // meanwhile, another free name is chosen before the rename.
                     t.F.Close();
+                    string parcial = t.CaminhoLocal + ".parcial";
                     if (File.Exists(t.CaminhoLocal)) t.CaminhoLocal = NomeLivre(t.CaminhoLocal);
-                    File.Move(t.CaminhoLocal + ".parcial", t.CaminhoLocal);
+                    File.Move(parcial, t.CaminhoLocal);
                     Terminar(t, "Concluído", true);
                     Central.Evento(id, "arquivo_baixado", (t.Grupo != null ? "(copiar/colar) " : "") + t.CaminhoRemoto + "  (" + Formato.Tamanho(t.Tamanho) + ")");
                 }
@@ -904,8 +905,7 @@ namespace ZalnoRel
         /// </summary>
         void Terminar(Transferencia t, string situacao, bool ok)
         {
-            if (t.Terminada) return;
-            t.Terminada = true;
+            lock (t) { if (t.Terminada) return; t.Terminada = true; }
             t.Ok = ok;
             t.Situacao = situacao;
             // Success forces the progress to the full size even if the last redraw was skipped by
@@ -931,7 +931,7 @@ namespace ZalnoRel
             NaTela(delegate
             {
                 try { AreaWindows.PorTexto(texto); ultimoTextoEnviado = texto; Aviso("Texto copiado do cliente  -  já pode colar no seu computador (Ctrl+V)", false); }
-                catch { }
+                catch (Exception e) { Aviso("Não foi possível usar a área de transferência: " + e.Message, true); }
             });
         }
 

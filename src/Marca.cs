@@ -32,10 +32,10 @@ namespace ZalnoRel
             carregado = true;
             try
             {
-                Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png");
-                if (s != null)
-                    using (Image img = Image.FromStream(s))
-                        logo = new Bitmap(img);
+                using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
+                    if (s != null)
+                        using (Image img = Image.FromStream(s))
+                            logo = new Bitmap(img);
             }
             catch { }
             // The icon is taken from the program's own executable.

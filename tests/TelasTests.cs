@@ -92,6 +92,16 @@ namespace ZalnoRel
             Assert.True(Simulacao.Esperar(() => !File.ReadAllText(arqClientes).Contains("Bia")));
             Assert.Equal(2, Linhas(lista).Length);
             Simulacao.Na(() => f.Close());
+
+            // Um arquivo que não pôde ser lido na abertura não é regravado vazio.
+            using (new FileStream(arqClientes, FileMode.Open, FileAccess.Read, FileShare.None))
+                f = Simulacao.Na(() => { FormTecnico x = new FormTecnico(); x.Show(); return x; });
+            Simulacao.Depois(() => Simulacao.Chamar(f, "Editar", (object)null));
+            fc = Simulacao.Formulario<FormCliente>();
+            Simulacao.Na(() => { Simulacao.Campo<TextBox>(fc, "tNome").Text = "Caio"; Simulacao.Campo<TextBox>(fc, "tId").Text = "777888999"; Simulacao.Depois(() => ((Button)fc.AcceptButton).PerformClick()); });
+            Responder(DialogResult.OK);
+            Assert.Contains("Ana|444555666|", File.ReadAllText(arqClientes));
+            Simulacao.Na(() => f.Close());
         }
 
         [Fact]
