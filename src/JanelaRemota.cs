@@ -217,9 +217,10 @@ namespace ZalnoRel
             miTaskmgr = new ToolStripMenuItem("Ger. Tarefas");
             miArquivos = new ToolStripMenuItem("Arquivos");
             // Each command is a single three-field message; focus goes back to the screen control
-            // so keystrokes keep reaching the client.
-            miCtrlAltDel.Click += delegate { Enviar(22, 0, 0); Aviso("Solicitando Ctrl + Alt + Del no cliente...", false); tela.Focus(); };
-            miTaskmgr.Click += delegate { Enviar(23, 0, 0); Aviso("Abrindo o Gerenciador de Tarefas no cliente...", false); tela.Focus(); };
+            // so keystrokes keep reaching the client. The notice is queued before sending, so the
+            // client's answer (44) always shows after it.
+            miCtrlAltDel.Click += delegate { Aviso("Solicitando Ctrl + Alt + Del no cliente...", false); Enviar(22, 0, 0); tela.Focus(); };
+            miTaskmgr.Click += delegate { Aviso("Abrindo o Gerenciador de Tarefas no cliente...", false); Enviar(23, 0, 0); tela.Focus(); };
             miArquivos.Click += delegate { AbrirArquivos(); };
             menuFerramentas.Items.AddRange(new ToolStripItem[] { miCtrlAltDel, miTaskmgr, miArquivos });
             menuFerramentas.Closed += delegate { tela.Focus(); };

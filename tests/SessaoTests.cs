@@ -157,11 +157,12 @@ namespace ZalnoRel
             Assert.Equal("/select," + Path.Combine(local, "relatorio (2).txt"), File.ReadAllText(Path.Combine(sim.Pasta, "explorer.txt")).Trim());
 
             // Um nome com caminho fica na pasta escolhida; um arquivo com o nome final que aparece
-            // durante a cópia fica como está, e a cópia ganha outro nome livre.
+            // durante a cópia (as respostas esperam a trava da lista) fica como está, e a cópia
+            // ganha outro nome livre.
             Simulacao.Na(() => jr.Baixar(remoto, Path.Combine(sim.Pasta, "fora.txt"), 6, local));
             Assert.True(Simulacao.Esperar(() => File.Exists(Path.Combine(local, "fora.txt"))));
             Assert.False(File.Exists(Path.Combine(sim.Pasta, "fora.txt")));
-            Simulacao.Na(() => { jr.Baixar(remoto, "novo.txt", 6, local); File.WriteAllText(Path.Combine(local, "novo.txt"), "outro"); });
+            Simulacao.Na(() => { lock (Simulacao.Campo<object>(jr, "transferencias")) { jr.Baixar(remoto, "novo.txt", 6, local); File.WriteAllText(Path.Combine(local, "novo.txt"), "outro"); } });
             Assert.True(Simulacao.Esperar(() => File.Exists(Path.Combine(local, "novo (2).txt"))));
             Assert.Equal("vendas", File.ReadAllText(Path.Combine(local, "novo (2).txt")));
             Assert.Equal("outro", File.ReadAllText(Path.Combine(local, "novo.txt")));

@@ -111,6 +111,8 @@ namespace ZalnoRel
         }
     }
 
-    [CollectionDefinition("Simulador")]
+    // XDG_CONFIG_HOME changes for the whole process (and with it the keys of "remember"), so no
+    // other test runs beside these.
+    [CollectionDefinition("Simulador", DisableParallelization = true)]
     public class ColecaoSimulador : ICollectionFixture<Simulacao> { }
 }
