@@ -191,7 +191,7 @@ namespace ZalnoRel
                             string ev = Json.Str(it, "evento");
                             ListViewItem li = new ListViewItem(new string[] {
                                 Json.Str(it, "data"), NomeEvento(ev), Json.Str(it, "tecnico"),
-                                NomeCliente(it), Identidade2.Formatar(Json.Str(it, "id")),
+                                NomeCliente(it), Identidade.Formatar(Json.Str(it, "id")),
                                 Duracao(it), Detalhe(it) });
                             // Row colour depends on the event: green for completed accesses, blue
                             // for file and technician events, red for every other outcome.
@@ -223,7 +223,7 @@ namespace ZalnoRel
                 foreach (Dictionary<string, object> it in itens)
                 {
                     // The ID column holds the raw 'id' value, whereas the list shows it through
-                    // Identidade2.Formatar.
+                    // Identidade.Formatar.
                     string[] c = { Json.Str(it, "data"), NomeEvento(Json.Str(it, "evento")), Json.Str(it, "tecnico"),
                                    NomeCliente(it), Json.Str(it, "id"), Duracao(it), Detalhe(it) };
                     // Every field is quoted and any inner quotes are doubled, so Ab"c is written

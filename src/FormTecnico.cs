@@ -208,7 +208,7 @@ namespace ZalnoRel
                 bool lembrar;
                 // The "remember" checkbox is offered only for saved clients, because an ad-hoc ID
                 // has no record to store the password in.
-                senha = FormSenhaCliente.Perguntar(this, salvo != null ? salvo.Nome : Identidade2.Formatar(id), salvo != null, out lembrar);
+                senha = FormSenhaCliente.Perguntar(this, salvo != null ? salvo.Nome : Identidade.Formatar(id), salvo != null, out lembrar);
                 // Null means the dialog was cancelled; nothing opens.
                 if (senha == null) return;
                 if (lembrar && salvo != null)
@@ -342,7 +342,7 @@ namespace ZalnoRel
             {
                 // A nine-digit ID shows as "123 456 789". Online shows as green "● Online",
                 // otherwise grey "Offline".
-                ListViewItem item = new ListViewItem(new string[] { c.Nome, Identidade2.Formatar(c.Id), c.Online ? "● Online" : "Offline" });
+                ListViewItem item = new ListViewItem(new string[] { c.Nome, Identidade.Formatar(c.Id), c.Online ? "● Online" : "Offline" });
                 item.ForeColor = c.Online ? Color.FromArgb(30, 130, 50) : Color.Gray;
                 item.Tag = c;
                 lista.Items.Add(item);
@@ -397,7 +397,7 @@ namespace ZalnoRel
         }
     }
 
-    internal static class Identidade2
+    internal static class Identidade
     {
         public static string Formatar(string id)
         {
