@@ -36,7 +36,7 @@ namespace ZalnoRel
         readonly MethodInvoker senhaRecusada;
 
         // modo de exibição: 0 = original (100%), 1 = caber na janela, 2 = esticar
-        static int modoExibicao = 1;
+        static int modoExibicao = TelaRemota.REDUZIDO;
 
         readonly TelaRemota tela;
         readonly LinkLabel lblStatus;
@@ -236,19 +236,19 @@ namespace ZalnoRel
             miAltaQualidade.Enabled = false; // só liga com o cliente atualizado
             // Turning high quality on also switches to stretch mode, while turning it off leaves
             // the display mode unchanged; the new state is sent with message 25 either way.
-            miAltaQualidade.Click += delegate { altaQualidade = !altaQualidade; if (altaQualidade) MudarExibicao(2); Enviar(25, altaQualidade ? 1 : 0, 0); tela.Focus(); };
-            miOriginal.Click += delegate { MudarExibicao(0); };
-            miReduzido.Click += delegate { MudarExibicao(1); };
-            miEsticado.Click += delegate { MudarExibicao(2); };
+            miAltaQualidade.Click += delegate { altaQualidade = !altaQualidade; if (altaQualidade) MudarExibicao(TelaRemota.ESTICADO); Enviar(25, altaQualidade ? 1 : 0, 0); tela.Focus(); };
+            miOriginal.Click += delegate { MudarExibicao(TelaRemota.ORIGINAL); };
+            miReduzido.Click += delegate { MudarExibicao(TelaRemota.REDUZIDO); };
+            miEsticado.Click += delegate { MudarExibicao(TelaRemota.ESTICADO); };
             miCursor.Click += delegate { mostrarCursor = !mostrarCursor; Enviar(21, mostrarCursor ? 1 : 0, 0); Aviso(mostrarCursor ? "Cursor do cliente visível" : "Cursor do cliente escondido", false); tela.Focus(); };
             menuExibicao.Items.AddRange(new ToolStripItem[] { miOriginal, miReduzido, miEsticado, new ToolStripSeparator(), miAltaQualidade, new ToolStripSeparator(), miCursor });
             // Check marks are refreshed each time the menu opens. The mode is read from tela, and
             // the quality item is enabled only when the client reported support for it.
             menuExibicao.Opening += delegate
             {
-                miOriginal.Checked = tela.Modo == 0;
-                miReduzido.Checked = tela.Modo == 1;
-                miEsticado.Checked = tela.Modo == 2;
+                miOriginal.Checked = tela.Modo == TelaRemota.ORIGINAL;
+                miReduzido.Checked = tela.Modo == TelaRemota.REDUZIDO;
+                miEsticado.Checked = tela.Modo == TelaRemota.ESTICADO;
                 miCursor.Checked = mostrarCursor;
                 miAltaQualidade.Checked = altaQualidade;
                 miAltaQualidade.Enabled = temQualidadeVideo;
@@ -297,7 +297,7 @@ namespace ZalnoRel
             painelTela.AutoScroll = true;
             painelTela.Controls.Add(tela);
             // Only the original mode depends on the panel size; the other modes follow Dock.Fill.
-            painelTela.Resize += delegate { if (tela.Modo == 0) AjustarTela(); };
+            painelTela.Resize += delegate { if (tela.Modo == TelaRemota.ORIGINAL) AjustarTela(); };
             // When tela reports a new remote size, the layout is recomputed so the original mode
             // matches it.
             tela.TamanhoMudou = delegate { AjustarTela(); };
@@ -374,25 +374,25 @@ namespace ZalnoRel
             // bars are needed and tela becomes 1920x1080. With an 800x600 remote screen, no bars
             // are needed and tela grows to 1000x700, so it still covers the panel.
             painelTela.SuspendLayout();
-            if (tela.Modo == 0 && tela.LarguraRemota > 0)
+            if (tela.Modo == TelaRemota.ORIGINAL && tela.LarguraRemota > 0)
             {
                 tela.Dock = DockStyle.None;
-                Size area0 = painelTela.ClientSize;
-                int w0 = tela.LarguraRemota, h0 = tela.AlturaRemota;
+                Size area = painelTela.ClientSize;
+                int larguraRemota = tela.LarguraRemota, alturaRemota = tela.AlturaRemota;
                 // se a tela é maior que a área visível, rola
-                bool vert = h0 > area0.Height;
+                bool vert = alturaRemota > area.Height;
                 // The usable width shrinks if a vertical bar is present. A horizontal bar can in
                 // turn make the vertical one necessary, which the next line checks.
-                bool horiz = w0 > area0.Width - (vert ? SystemInformation.VerticalScrollBarWidth : 0);
-                if (horiz && !vert) vert = h0 > area0.Height - SystemInformation.HorizontalScrollBarHeight;
-                int lxv = area0.Width - (vert ? SystemInformation.VerticalScrollBarWidth : 0);
-                int lxh = area0.Height - (horiz ? SystemInformation.HorizontalScrollBarHeight : 0);
+                bool horiz = larguraRemota > area.Width - (vert ? SystemInformation.VerticalScrollBarWidth : 0);
+                if (horiz && !vert) vert = alturaRemota > area.Height - SystemInformation.HorizontalScrollBarHeight;
+                int larguraVisivel = area.Width - (vert ? SystemInformation.VerticalScrollBarWidth : 0);
+                int alturaVisivel = area.Height - (horiz ? SystemInformation.HorizontalScrollBarHeight : 0);
                 // AutoScrollPosition is negative when scrolled, which is the location a child has
                 // at that offset, so the current scroll is kept after resizing.
                 tela.Location = new Point(painelTela.AutoScrollPosition.X, painelTela.AutoScrollPosition.Y); // preserva onde o usuário rolou
                 // Never smaller than the visible area, so a small remote screen is still drawn
                 // over the whole panel.
-                tela.Size = new Size(Math.Max(w0, lxv), Math.Max(h0, lxh));
+                tela.Size = new Size(Math.Max(larguraRemota, larguraVisivel), Math.Max(alturaRemota, alturaVisivel));
             }
             else
             {
@@ -1101,29 +1101,28 @@ namespace ZalnoRel
         /// </summary>
         void GrupoAvancou(Transferencia t)
         {
+            GrupoClip grupo = t.Grupo;
             bool fim;
-            lock (t.Grupo)
+            lock (grupo)
             {
-                GrupoClip g = t.Grupo;
-                g.Feitos++;
-                if (t.Ok) g.Itens.Add(t); else g.Falhou = true;
-                fim = g.Feitos == g.Total;
+                grupo.Feitos++;
+                if (t.Ok) grupo.Itens.Add(t); else grupo.Falhou = true;
+                fim = grupo.Feitos == grupo.Total;
             }
             if (!fim) return;
-            GrupoClip g2 = t.Grupo;
-            if (g2.Baixando)
+            if (grupo.Baixando)
             {
                 // Downloads are put on the local clipboard as a file list. Their paths are also
                 // remembered so the clipboard poll and Colar will not upload them back.
-                if (g2.Itens.Count == 0) { Aviso("Não foi possível copiar os arquivos do cliente.", true); return; }
+                if (grupo.Itens.Count == 0) { Aviso("Não foi possível copiar os arquivos do cliente.", true); return; }
                 NaTela(delegate
                 {
                     try
                     {
                         StringCollection sc = new StringCollection();
-                        foreach (Transferencia x in g2.Itens) { sc.Add(x.CaminhoLocal); vindosDoCliente.Add(x.CaminhoLocal); }
+                        foreach (Transferencia x in grupo.Itens) { sc.Add(x.CaminhoLocal); vindosDoCliente.Add(x.CaminhoLocal); }
                         AreaWindows.PorArquivos(sc);
-                        Aviso("Pronto! " + (sc.Count == 1 ? "Arquivo copiado" : sc.Count + " arquivos copiados") + " do cliente  -  aperte Ctrl+V no seu computador" + (g2.Falhou ? "  (alguns falharam)" : ""), g2.Falhou);
+                        Aviso("Pronto! " + (sc.Count == 1 ? "Arquivo copiado" : sc.Count + " arquivos copiados") + " do cliente  -  aperte Ctrl+V no seu computador" + (grupo.Falhou ? "  (alguns falharam)" : ""), grupo.Falhou);
                     }
                     catch (Exception e) { Aviso("Não foi possível usar a área de transferência: " + e.Message, true); }
                 });
@@ -1131,8 +1130,8 @@ namespace ZalnoRel
             else
             {
                 // An upload group replaced by a newer copy finishes without publishing.
-                if (g2 != envioClipAtual) return;
-                PublicarArquivos(g2);
+                if (grupo != envioClipAtual) return;
+                PublicarArquivos(grupo);
             }
         }
 
@@ -1140,18 +1139,18 @@ namespace ZalnoRel
         /// Sends the remote paths of the files that arrived. Without any successful file, it only
         /// shows an error.
         /// </summary>
-        void PublicarArquivos(GrupoClip g2)
+        void PublicarArquivos(GrupoClip grupo)
         {
-            if (g2.Itens.Count == 0) { Aviso("Não foi possível enviar os arquivos para colar no cliente.", true); return; }
-            Escritor w = new Escritor().Int(g2.Itens.Count);
-            foreach (Transferencia x in g2.Itens) w.Texto(x.CaminhoRemoto);
-            bool colar = g2.ColarAoConcluir;
+            if (grupo.Itens.Count == 0) { Aviso("Não foi possível enviar os arquivos para colar no cliente.", true); return; }
+            Escritor w = new Escritor().Int(grupo.Itens.Count);
+            foreach (Transferencia x in grupo.Itens) w.Texto(x.CaminhoRemoto);
+            bool colar = grupo.ColarAoConcluir;
             // A client with colar_arquivos receives subtype 9 when a paste is wanted, or 8 to only
             // prepare its clipboard.
             if (temColarArquivos)
             {
                 if (!EnviarDados(colar ? 9 : 8, w.Pronto())) { Aviso("Conexão perdida antes de preparar os arquivos no cliente.", true); return; }
-                Aviso(colar ? "Arquivos enviados; aguardando a colagem..." : "Arquivos enviados; preparando a área de transferência do cliente...", g2.Falhou);
+                Aviso(colar ? "Arquivos enviados; aguardando a colagem..." : "Arquivos enviados; preparando a área de transferência do cliente...", grupo.Falhou);
                 return;
             }
             // Otherwise the paths go as subtype 8, and a paste is simulated with key-down and
@@ -1159,12 +1158,12 @@ namespace ZalnoRel
             if (!EnviarDados(8, w.Pronto())) return;
             if (colar)
             {
-                Enviar(14, 17, 0);
-                Enviar(14, 86, 0);
-                Enviar(15, 86, 0);
-                Enviar(15, 17, 0);
+                Enviar(14, (int)Keys.ControlKey, 0);
+                Enviar(14, (int)Keys.V, 0);
+                Enviar(15, (int)Keys.V, 0);
+                Enviar(15, (int)Keys.ControlKey, 0);
             }
-            Aviso("Arquivos enviados ao cliente.", g2.Falhou);
+            Aviso("Arquivos enviados ao cliente.", grupo.Falhou);
         }
 
         /// <summary>
