@@ -38,7 +38,7 @@ namespace ZalnoRel {
                 var raiz = Json.Ler(json.TrimStart('\uFEFF'));
                 string v = Json.Str(raiz, "versao").Trim();
                 Version nova, atual;
-                if (!System.Version.TryParse(v, out nova) || !System.Version.TryParse(instalada, out atual)) return "";
+                if (!Version.TryParse(v, out nova) || !Version.TryParse(instalada, out atual)) return "";
                 nova = new Version(nova.Major, nova.Minor, Math.Max(0, nova.Build), Math.Max(0, nova.Revision));
                 atual = new Version(atual.Major, atual.Minor, Math.Max(0, atual.Build), Math.Max(0, atual.Revision));
                 return nova.CompareTo(atual) > 0 ? v : "";
@@ -69,7 +69,7 @@ namespace ZalnoRel {
                 Version ignorado;
                 // An unparsable version returns early, so a bad reply leaves the previously known
                 // availability unchanged.
-                if (!System.Version.TryParse(v, out ignorado)) return;
+                if (!Version.TryParse(v, out ignorado)) return;
                 string nova = NovaVersao(json, ProgramaTecnico.Versao);
                 if (nova == versaoDisponivel) return;
                 versaoDisponivel = nova;

@@ -98,7 +98,7 @@ namespace ZalnoRel
             // Set only by the first window created; later windows keep whatever folder the last
             // confirmed download used.
             if (ultimaPastaLocal == null)
-                ultimaPastaLocal = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                ultimaPastaLocal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
 
             icones = new ImageList();
             icones.ImageSize = new Size(16, 16);

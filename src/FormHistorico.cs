@@ -35,7 +35,7 @@ namespace ZalnoRel
         /// <summary>
         /// Counts the searches; only the newest one's result is shown.
         /// </summary>
-        private int busca;
+        private int buscas;
 
         public FormHistorico(string idInicial, Dictionary<string, string> nomesClientes)
         {
@@ -54,7 +54,7 @@ namespace ZalnoRel
             topo.BackColor = Color.FromArgb(240, 242, 245);
 
             Label l1 = new Label { Text = "ID do cliente (vazio = todos):", AutoSize = true, Location = new Point(10, 15) };
-            txtId = new TextBox { Text = idInicial, Location = new Point(196, 11), Width = 150, Font = new System.Drawing.Font("Segoe UI", 10) };
+            txtId = new TextBox { Text = idInicial, Location = new Point(196, 11), Width = 150, Font = new Font("Segoe UI", 10) };
             Button busca = Marca.Botao("Buscar", Marca.Verde, 90, 30);
             busca.Location = new Point(356, 9);
             busca.Click += delegate { Carregar(); };
@@ -69,7 +69,7 @@ namespace ZalnoRel
             lista = new ListView();
             lista.View = View.Details;
             lista.FullRowSelect = true;
-            lista.Font = new System.Drawing.Font("Segoe UI", 9);
+            lista.Font = new Font("Segoe UI", 9);
             lista.Dock = DockStyle.Fill;
             lista.Columns.Add("Data / hora", 135);
             lista.Columns.Add("Evento", 170);
@@ -129,10 +129,10 @@ namespace ZalnoRel
         /// </summary>
         private static string Duracao(Dictionary<string, object> r)
         {
-            int segOlhadas;
-            if (!int.TryParse(Json.Str(r, "duracao"), out segOlhadas) || segOlhadas <= 0) return "";
-            if (segOlhadas < 3600) return (segOlhadas / 60) + "min " + (segOlhadas % 60).ToString("00") + "s";
-            return (segOlhadas / 3600) + "h" + ((segOlhadas % 3600) / 60).ToString("00");
+            int segundos;
+            if (!int.TryParse(Json.Str(r, "duracao"), out segundos) || segundos <= 0) return "";
+            if (segundos < 3600) return (segundos / 60) + "min " + (segundos % 60).ToString("00") + "s";
+            return (segundos / 3600) + "h" + ((segundos % 3600) / 60).ToString("00");
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace ZalnoRel
             // asks for all clients.
             foreach (char ch in txtId.Text) if (char.IsDigit(ch)) filtro += ch;
             lblInfo.Text = "Buscando na central...";
-            int esta = ++busca;
+            int esta = ++buscas;
             new Thread(delegate()
             {
                 List<Dictionary<string, object>> r = null;
@@ -177,7 +177,7 @@ namespace ZalnoRel
                     // result.
                     BeginInvoke((MethodInvoker)delegate
                     {
-                        if (esta != busca) return;
+                        if (esta != buscas) return;
                         // On failure the previous list and itens stay as they were; only the
                         // status text changes.
                         if (erro != null) { lblInfo.Text = "Erro: " + erro; return; }

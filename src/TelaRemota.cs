@@ -38,7 +38,7 @@ namespace ZalnoRel
 
         // Disparado quando o tamanho da tela remota muda (reconexão com outra resolução):
         // a janela precisa redimensionar junto.
-        public System.Windows.Forms.MethodInvoker TamanhoMudou;
+        public MethodInvoker TamanhoMudou;
 
         public int LarguraRemota { get { return rw; } }
         public int AlturaRemota { get { return rh; } }
