@@ -41,7 +41,7 @@ namespace ZalnoRel
         {
             nomes = nomesClientes;
             Marca.Escalar(this);
-            Text = "Histórico de acessos  -  ZalnoRel Técnico";
+            Text = "Histórico de acessos  -  " + ProgramaTecnico.NomeProduto;
             if (Marca.Icone != null) Icon = Marca.Icone;
             StartPosition = FormStartPosition.CenterParent;
             ClientSize = new Size(980, 560);

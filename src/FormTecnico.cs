@@ -44,7 +44,7 @@ namespace ZalnoRel
         public FormTecnico()
         {
             Marca.Escalar(this);
-            Text = "ZalnoRel Técnico 1.4.14 - " + ProgramaTecnico.Nome;
+            Text = ProgramaTecnico.NomeProduto + " " + ProgramaTecnico.Versao + " - " + ProgramaTecnico.Nome;
             if (Marca.Icone != null)
             {
                 Icon = Marca.Icone;
@@ -274,7 +274,7 @@ namespace ZalnoRel
         {
             ClienteSalvo s = Selecionado();
             if (s == null) return;
-            if (MessageBox.Show(this, "Remover " + s.Nome + " da lista?", "ZalnoRel Técnico",
+            if (MessageBox.Show(this, "Remover " + s.Nome + " da lista?", ProgramaTecnico.NomeProduto,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             // Removes by reference, so only this entry goes even if another has the same ID.
             clientes.Remove(s);

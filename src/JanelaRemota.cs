@@ -155,7 +155,7 @@ namespace ZalnoRel
         /// For a client named "Loja" this gives "Loja  -  ID " plus the formatted id and a fixed
         /// suffix; an empty name drops the first part and the separator.
         /// </summary>
-        public string Titulo { get { return (nomeCliente != "" ? nomeCliente + "  -  " : "") + "ID " + Identidade.Formatar(id) + "   |   ZalnoRel Técnico"; } }
+        public string Titulo { get { return (nomeCliente != "" ? nomeCliente + "  -  " : "") + "ID " + Identidade.Formatar(id) + "   |   " + ProgramaTecnico.NomeProduto; } }
 
         // texto do estado quando está tudo certo (com o nome de quem está atendendo)
         static string TEXTO_CONECTADO { get { return "Conectado - " + (string.IsNullOrWhiteSpace(ProgramaTecnico.Nome) ? "Suporte" : ProgramaTecnico.Nome); } }

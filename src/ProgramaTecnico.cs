@@ -198,7 +198,7 @@ namespace ZalnoRel {
         public FormLogin() {
             arq = Path.Combine(ProgramaTecnico.Pasta, "login.cfg");
             Marca.Escalar(this);
-            Text = "ZalnoRel Técnico";
+            Text = ProgramaTecnico.NomeProduto;
             if (Marca.Icone != null) Icon = Marca.Icone;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
